@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 using System.Reflection;
 using BepInEx;

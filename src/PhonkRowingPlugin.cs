@@ -45,6 +45,7 @@ namespace PhonkRowingMod
 
         public bool IsMenuOpen = false;
         public bool IsInventoryOpen = false;
+        public bool IsContainerOpen = false;
 
         private FieldInfo _attachStopTimeField;
 
@@ -335,7 +336,10 @@ namespace PhonkRowingMod
                     {
                         _timeOffShip += Time.deltaTime;
                         if (_timeOffShip > StopDelay)
+                        {
                             _audioSource.Pause(); 
+                            _wasPlayingLastFrame = false;
+                        }
                     }
                 }
             }
@@ -411,6 +415,9 @@ namespace PhonkRowingMod
             string[] musicFiles = allFiles.Where(f => f.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) || 
                                                       f.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || 
                                                       f.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)).ToArray();
+            // GetFiles lists by name on Windows but in no set order on other file systems; sorting
+            // keeps the playlist in name order everywhere.
+            Array.Sort(musicFiles, StringComparer.OrdinalIgnoreCase);
             
             if (musicFiles.Length == 0)
             {
@@ -754,6 +761,7 @@ namespace PhonkRowingMod
             _playPauseButton = playPauseBtnObj.GetComponent<Button>();
             _playPauseButton.onClick.AddListener(TogglePlayPause);
             _playPauseText = _playPauseButton.GetComponentInChildren<Text>();
+            UpdateUIButtonState();
 
             GameObject nextBtn = GUIManager.Instance.CreateButton(">>", _playerPanel.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(-25, 5), 40, 40);
             nextBtn.GetComponent<Button>().onClick.AddListener(PlayNextTrackAndBroadcast);
