@@ -502,6 +502,7 @@ namespace PhonkRowingMod
             // null during loading.
             _isPausedByPlayer = true;
             _wasPlayingLastFrame = false;
+            UpdateUIButtonState();
             
             if (_trackNameText != null) _trackNameText.text = "Загрузка...";
             StartCoroutine(LoadAudio());
