@@ -37,11 +37,11 @@ var plugins = Assembly.Load("PhonkRowingMod").GetTypes().Where(t => t.GetCustomA
 }).ToList();
 
 // The world, which the game makes after the loader has run.
-var ship = new GameObject("Ship");
-ship.AddComponent<Ship>();
-ship.AddComponent<Collider>();
+var shipObject = new GameObject("Ship");
+Ship ship = shipObject.AddComponent<Ship>();
+shipObject.AddComponent<Collider>();
 var bench = new GameObject("Bench");
-bench.transform.SetParent(ship.transform);
+bench.transform.SetParent(shipObject.transform);
 bench.transform.position = new Vector3(1f, 0.5f, 1f);
 var chest = new GameObject("Chest").AddComponent<Container>();
 var player = new GameObject("Player").AddComponent<Player>();
@@ -106,8 +106,8 @@ for (string line; (line = Console.ReadLine()) != null;)
                 for (int frames = (int)Math.Round(float.Parse(rest) / Step); frames > 0; frames--) Engine.Frame(Step);
                 break;
             case "screen": Screen(); break;
-            case "stand": player.MoveTo(Vector3.zero, ship.GetComponent<Ship>()); place = "on the deck"; break;
-            case "helm": player.MoveTo(new Vector3(0f, 1f, -4f), null, ship.GetComponent<Ship>()); place = "at the helm"; break;
+            case "stand": player.MoveTo(Vector3.zero, ship); place = "on the deck"; break;
+            case "helm": player.MoveTo(new Vector3(0f, 1f, -4f), null, ship); place = "at the helm"; break;
             case "sit": player.MoveTo(bench.transform.position, seat: bench.transform); place = "on a bench"; break;
             case "move":
                 player.MoveTo(new Vector3(float.Parse(words[1]), 0f, float.Parse(words[2])));
