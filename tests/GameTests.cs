@@ -18,6 +18,15 @@ public class GameTests
     private static void Tone(string path, float hertz, double seconds) =>
         WaveFileWriter.CreateWaveFile16(path, new SignalGenerator(8000, 1) { Frequency = hertz, Gain = 0.8 }.Take(TimeSpan.FromSeconds(seconds)));
 
+    // A new game folder whose music is one.wav (60 Hz) and two.wav (90 Hz), each that many seconds long.
+    private static string GameWithTwoTracks(double seconds)
+    {
+        string game = NewGame(), music = Music(game);
+        Tone(Path.Combine(music, "one.wav"), 60f, seconds);
+        Tone(Path.Combine(music, "two.wav"), 90f, seconds);
+        return game;
+    }
+
     // The output split at each screen: [0] is what came before the first one.
     private static string[] Play(string game, params string[] commands)
     {
@@ -70,9 +79,7 @@ public class GameTests
     [Fact]
     public void PanelControlsStepWrapAndHide()
     {
-        string game = NewGame(), music = Music(game);
-        Tone(Path.Combine(music, "one.wav"), 60f, 10);
-        Tone(Path.Combine(music, "two.wav"), 90f, 10);
+        string game = GameWithTwoTracks(10);
 
         string[] screens = Play(game, "stand", "inventory", "wait 1", "screen", "click >", "screen", "click >>", "screen",
             "click >>", "screen", "click <<", "screen", "chest", "wait 0.2", "screen", "inventory", "menu", "wait 0.2", "screen",
@@ -92,9 +99,7 @@ public class GameTests
     [Fact]
     public void PlaybackMovesOnPausesAshoreAndKeepsTheTrackBackAboard()
     {
-        string game = NewGame(), music = Music(game);
-        Tone(Path.Combine(music, "one.wav"), 60f, 10);
-        Tone(Path.Combine(music, "two.wav"), 90f, 10);
+        string game = GameWithTwoTracks(10);
 
         string[] screens = Play(game, "stand", "inventory", "wait 1", "click >", "close", "wait 10.5", "screen",
             "move 30 0", "wait 1.5", "screen", "wait 1.5", "screen", "stand", "wait 1", "screen");
@@ -141,9 +146,7 @@ public class GameTests
     [Fact]
     public void CrewRpcsAreFollowedAboardAndJoinedLater()
     {
-        string game = NewGame(), music = Music(game);
-        Tone(Path.Combine(music, "one.wav"), 60f, 30);
-        Tone(Path.Combine(music, "two.wav"), 90f, 30);
+        string game = GameWithTwoTracks(30);
 
         string[] screens = Play(game, "peer play two 40", "stand", "wait 1", "screen",
             "move 30 0", "wait 1", "peer play two 5", "wait 4", "stand", "wait 1", "screen",
