@@ -17,7 +17,7 @@ using UnityEngine.UI;
 namespace PhonkRowingMod
 {
     [BepInPlugin("com.yourname.phonkrowing", "Phonk Rowing", "1.0.0")]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
     public class PhonkRowingPlugin : BaseUnityPlugin
     {
         public static PhonkRowingPlugin Instance;
@@ -29,7 +29,7 @@ namespace PhonkRowingMod
         private bool _isPausedByPlayer = false;
         private bool _wasPlayingLastFrame = false;
         private float _timeOffShip = 0f;
-        private bool _rpcRegistered = false;
+        private ZRoutedRpc _rpcRegistered = null;
         private bool _isLoading = false;
 
         private ConfigEntry<float> _musicVolume;
@@ -165,16 +165,16 @@ namespace PhonkRowingMod
 
         private IEnumerator RpcRegistrationCoroutine()
         {
-            // Registration is retried every second until the network RPC instance exists. It
-            // happens only once.
-            while (!_rpcRegistered)
+            // Every second, the handlers are registered on a network RPC instance that doesn't have
+            // them yet. Each world the player joins brings a new instance.
+            while (true)
             {
-                if (ZRoutedRpc.instance != null)
+                if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != _rpcRegistered)
                 {
                     ZRoutedRpc.instance.Register<string, float>("PhonkRowing_PlayTrack", RPC_PlayTrack);
                     ZRoutedRpc.instance.Register("PhonkRowing_PauseTrack", RPC_PauseTrack);
                     ZRoutedRpc.instance.Register("PhonkRowing_StopTrack", RPC_StopTrack); 
-                    _rpcRegistered = true;
+                    _rpcRegistered = ZRoutedRpc.instance;
                     Logger.LogInfo("Сетевые RPC методы зарегистрированы.");
                 }
                 yield return _waitRpcCheck;

@@ -150,7 +150,8 @@ public class GameTests
 
         string[] screens = Play(game, "peer play two 40", "stand", "wait 1", "screen",
             "move 30 0", "wait 1", "peer play two 5", "wait 4", "stand", "wait 1", "screen",
-            "peer play one 3", "wait 0.5", "screen", "peer pause", "screen", "peer stop", "screen");
+            "peer play one 3", "wait 0.5", "screen", "peer pause", "screen", "peer stop", "screen",
+            "world", "wait 1.5", "peer play two 3", "wait 0.5", "screen");
 
         Assert.Contains("music: one.wav (30.0 s) at 0.0 s, not playing", screens[1]);
         Assert.Contains("music: two.wav", screens[2]);
@@ -158,6 +159,7 @@ public class GameTests
         Assert.Contains("music: one.wav (30.0 s) at 3.5 s, playing", screens[3]);
         Assert.Contains("music: one.wav (30.0 s) at 3.5 s, not playing", screens[4]);
         Assert.Contains("music: one.wav (30.0 s) at 0.0 s, not playing", screens[5]);
+        Assert.Contains("music: two.wav (30.0 s) at 3.5 s, playing", screens[6]);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ using UnityEngine.UI;
 
 const float Step = 0.02f;
 const string Commands = "commands: wait SECONDS, screen, stand, helm, sit, move X Z, inventory, chest, close, menu, resume, "
-    + "click LABEL, volume V, peer play NAME SECONDS, peer pause, peer stop, quit";
+    + "click LABEL, volume V, peer play NAME SECONDS, peer pause, peer stop, world, quit";
 
 if (args.Length != 1)
 {
@@ -128,6 +128,8 @@ for (string line; (line = Console.ReadLine()) != null;)
                 if (slider == null) Console.WriteLine("no volume slider on screen");
                 else slider.value = float.Parse(rest);
                 break;
+            // Leaving the world and joining another gives the game a new network, and with it new routed RPCs.
+            case "world": new ZRoutedRpc(1L); break;
             case "peer" when words[1] == "play":
                 ZRoutedRpc.instance.HandleRoutedRPC(2L, "PhonkRowing_PlayTrack", string.Join(' ', words[2..^1]), float.Parse(words[^1]));
                 break;
