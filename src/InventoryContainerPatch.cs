@@ -1,9 +1,6 @@
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using System.Reflection;
-using BepInEx;
 
 namespace PhonkRowingMod
 {

@@ -10,7 +10,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 

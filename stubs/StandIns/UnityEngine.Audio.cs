@@ -8,7 +8,6 @@ using NAudio.Dsp;
 using NAudio.Wave;
 using NLayer;
 using NVorbis;
-using UnityEngine.Networking;
 
 namespace UnityEngine
 {
