@@ -348,7 +348,7 @@ namespace PhonkRowingMod
         private WaitForSeconds _waitShipCheck;
         private WaitForSeconds _waitRpcCheck;
 
-        private System.Collections.IEnumerator BeatAnalysisCoroutine()
+        private IEnumerator BeatAnalysisCoroutine()
         {
             while(true)
             {
@@ -374,7 +374,7 @@ namespace PhonkRowingMod
             }
         }
 
-        private System.Collections.IEnumerator AnimatePanel()
+        private IEnumerator AnimatePanel()
         {
             float duration = 0.25f; 
             float elapsed = 0f;
@@ -890,9 +890,9 @@ namespace PhonkRowingMod
         {
             // The UI objects are not children of this plugin, so they must be destroyed here.
             if (_playerPanel != null)
-                UnityEngine.Object.Destroy(_playerPanel);
+                Destroy(_playerPanel);
             if (_hudPanel != null)
-                UnityEngine.Object.Destroy(_hudPanel);
+                Destroy(_hudPanel);
         }
     }
 }
