@@ -576,7 +576,7 @@ namespace PhonkRowingMod
                 _isPausedByPlayer = true;
                 _wasPlayingLastFrame = false;
                 // Target 0L routes the call to every peer.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PauseTrack", Array.Empty<object>());
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PauseTrack");
             }
             else
             {
@@ -590,9 +590,7 @@ namespace PhonkRowingMod
                 {
                     // The current position is sent so peers seek to the same point when the clip
                     // differs from theirs.
-                    ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PlayTrack", new object[] { 
-                        _trackNames[_currentTrackIndex], _audioSource.time 
-                    });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PlayTrack", _trackNames[_currentTrackIndex], _audioSource.time);
                 }
             }
             UpdateUIButtonState();
@@ -614,9 +612,7 @@ namespace PhonkRowingMod
             UpdateUITrackName(true);
 
             // The new track always starts from 0 s for everyone.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PlayTrack", new object[] {
-                _trackNames[_currentTrackIndex], 0f
-            });
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PlayTrack", _trackNames[_currentTrackIndex], 0f);
         }
 
         private void PreviousTrack()
@@ -635,9 +631,7 @@ namespace PhonkRowingMod
             UpdateUIButtonState();
             UpdateUITrackName(true);
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PlayTrack", new object[] {
-                _trackNames[_currentTrackIndex], 0f
-            });
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PhonkRowing_PlayTrack", _trackNames[_currentTrackIndex], 0f);
         }
 
         private void OpenMusicFolder()
