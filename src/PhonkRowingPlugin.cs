@@ -28,7 +28,7 @@ namespace PhonkRowingMod
         private bool _isPausedByPlayer = false;
         private bool _wasPlayingLastFrame = false;
         private float _timeOffShip = 0f;
-        private ZRoutedRpc _rpcRegistered = null;
+        private ZRoutedRpc _registeredRpc = null;
         private bool _isLoading = false;
 
         private ConfigEntry<float> _musicVolume;
@@ -168,12 +168,12 @@ namespace PhonkRowingMod
             // them yet. Each world the player joins brings a new instance.
             while (true)
             {
-                if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != _rpcRegistered)
+                if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != _registeredRpc)
                 {
                     ZRoutedRpc.instance.Register<string, float>("PhonkRowing_PlayTrack", RPC_PlayTrack);
                     ZRoutedRpc.instance.Register("PhonkRowing_PauseTrack", RPC_PauseTrack);
                     ZRoutedRpc.instance.Register("PhonkRowing_StopTrack", RPC_StopTrack); 
-                    _rpcRegistered = ZRoutedRpc.instance;
+                    _registeredRpc = ZRoutedRpc.instance;
                     Logger.LogInfo("Сетевые RPC методы зарегистрированы.");
                 }
                 yield return _waitRpcCheck;
