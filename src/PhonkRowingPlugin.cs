@@ -97,7 +97,7 @@ namespace PhonkRowingMod
             StartCoroutine(ShipCheckCoroutine());
             StartCoroutine(RpcRegistrationCoroutine());
 
-            Logger.LogInfo("Мод Phonk Rowing загружен (Final Optimized HUD)!");
+            Logger.LogInfo("Мод Phonk Rowing загружен!");
         }
         
         private IEnumerator ShipCheckCoroutine()
